@@ -91,9 +91,8 @@ namespace ZENMEREX.TelreVia.OfflinePackageInstaller
                 // Get the Xceed message on the inner-exception since it is more user friendly than the System.IO.IOException message
                 if (err is FileSystemException)
                 {
-                    // The inner exception is read without a null check, so this branch relies on
-                    // the file system exception always wrapping another exception.
-                    this.Log.Invoke($"An error occurred while performing installation: {err.InnerException.Message}.");
+                    // A file system exception that wraps no other exception gives its own message.
+                    this.Log.Invoke($"An error occurred while performing installation: {(err.InnerException ?? err).Message}.");
                 }
                 else
                 {
